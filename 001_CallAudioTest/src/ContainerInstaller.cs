@@ -1,3 +1,4 @@
+using Abp.Castle.Logging.Log4Net;
 using Castle.Facilities.Logging;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
@@ -34,8 +35,7 @@ namespace CallAudioTest
             );
 
             // Register logger.
-            container.AddFacility<LoggingFacility>(facility => facility.LogUsing(
-                Castle.Facilities.Logging.LoggerImplementation.Log4net).WithConfig("log4net.xml"));
+            container.AddFacility<LoggingFacility>(facility => facility.LogUsing<Log4NetLoggerFactory>().WithConfig("log4net.xml"));
         }
     }
 }

@@ -3,13 +3,11 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Castle.Core.Logging;
-using EzDotNetUtil.Lync.Ucma;
 using EzDotNetUtil.Threading;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using Microsoft.Rtc.Signaling;
 using UcmaClient.Conferences;
-using UcmaClient.Support;
 
 namespace UcmaClient {
 	/// <exclude/>

@@ -221,6 +221,49 @@ namespace EzDotNetUtil.Logging
             }
         }
 
+        public bool IsTraceEnabled
+        {
+            get
+            {
+                return _logger.IsTraceEnabled;
+            }
+        }
+
+        public void Trace(string message, Exception exception)
+        {
+            _logger.Trace(_messageTransform(message), exception);
+        }
+
+        public void Trace(Func<string> messageFactory)
+        {
+            _logger.Trace(() => _messageTransform(messageFactory()));
+        }
+
+        public void Trace(string message)
+        {
+            _logger.Trace(_messageTransform(message));
+        }
+
+        public void TraceFormat(Exception exception, IFormatProvider formatProvider, string format, params object[] args)
+        {
+            _logger.TraceFormat(exception, formatProvider, _messageTransform(format), args);
+        }
+
+        public void TraceFormat(IFormatProvider formatProvider, string format, params object[] args)
+        {
+            _logger.TraceFormat(formatProvider, _messageTransform(format), args);
+        }
+
+        public void TraceFormat(Exception exception, string format, params object[] args)
+        {
+            _logger.TraceFormat(exception, _messageTransform(format), args);
+        }
+
+        public void TraceFormat(string format, params object[] args)
+        {
+            _logger.TraceFormat(_messageTransform(format), args);
+        }
+
         public void Warn(string message, Exception exception)
         {
             _logger.Warn(_messageTransform(message), exception);
