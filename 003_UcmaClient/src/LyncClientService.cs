@@ -218,8 +218,10 @@ namespace UcmaClient {
 			try {
 				Logger.Debug("Processing received call ...");
 
-				// The "as" cast gives null when the received call is not an AudioVideoCall.
-				callWrapper = new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger);
+				// An instant messaging call gets its own wrapper.
+				callWrapper = eventArgs.Call is AudioVideoCall
+					? new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger)
+					: (CallWrapper)new InstantMessagingCallWrapper(eventArgs.Call, Logger);
 
 				BeforeCallAccept(callWrapper);
 
