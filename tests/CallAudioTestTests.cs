@@ -1,4 +1,3 @@
-using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -6,7 +5,6 @@ using System.Threading.Tasks;
 using Castle.Windsor;
 using CallAudioTest;
 using CallAudioTest.Config;
-using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
 using UcmaClient;
 using Xunit;
