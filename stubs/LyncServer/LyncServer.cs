@@ -1,6 +1,6 @@
 // Stand-in for the Lync server (see README.md): signs endpoints in by SIP URI and passes one text
 // line per message between them, "KIND TO FROM ID [ARGUMENT]", over loopback TCP. It answers for
-// itself to REGISTER, JOIN and LEAVE, and for a conference to INVITE while anyone has joined it.
+// itself to REGISTER, UNREGISTER, JOIN and LEAVE, and for a conference to INVITE while anyone has joined it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,6 +84,13 @@ namespace LyncServer
                 {
                     case "REGISTER":
                         _endpoints[from] = sender;
+                        answer = "OK";
+                        break;
+                    case "UNREGISTER":
+                        if (_endpoints.TryGetValue(from, out receiver) && receiver == sender)
+                        {
+                            _endpoints.Remove(from);
+                        }
                         answer = "OK";
                         break;
                     case "JOIN":

@@ -54,9 +54,7 @@ namespace Microsoft.Rtc.Collaboration
 
         public IAsyncResult BeginTerminate(AsyncCallback callback, object state)
         {
-            _writer = null;
-            _connection?.Dispose();
-            return AsyncPair.Begin(Task.CompletedTask, callback, state);
+            return AsyncPair.Begin(TerminateAsync(), callback, state);
         }
 
         public void EndTerminate(IAsyncResult result)
@@ -97,6 +95,19 @@ namespace Microsoft.Rtc.Collaboration
             _ = ReadAsync(new StreamReader(connection.GetStream()));
             await RequestAsync("REGISTER", OwnerUri, NewId());
             return new SipResponseData();
+        }
+
+        /// <summary>
+        /// Signs out, so that the server forgets this URI before the connection closes.
+        /// </summary>
+        private async Task TerminateAsync()
+        {
+            if (_writer != null)
+            {
+                await RequestAsync("UNREGISTER", OwnerUri, NewId());
+            }
+            _writer = null;
+            _connection?.Dispose();
         }
 
         internal static string NewId()
