@@ -102,12 +102,18 @@ namespace Microsoft.Rtc.Collaboration
         /// </summary>
         private async Task TerminateAsync()
         {
-            if (_writer != null)
+            try
             {
-                await RequestAsync("UNREGISTER", OwnerUri, NewId());
+                if (_writer != null)
+                {
+                    await RequestAsync("UNREGISTER", OwnerUri, NewId());
+                }
             }
-            _writer = null;
-            _connection?.Dispose();
+            finally
+            {
+                _writer = null;
+                _connection?.Dispose();
+            }
         }
 
         internal static string NewId()
