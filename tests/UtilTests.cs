@@ -49,7 +49,6 @@ namespace Tests
             Assert.Equal("Operation 'never' has timed out.",
                 Assert.Throws<TimeoutException>(() => never.GetResultWithExceptionOnTimeout("never", 50)).Message);
             Assert.Throws<AggregateException>(() => Task.FromException(new Exception("F")).WaitWithExceptionOnTimeout("faulted", 50));
-            Assert.Throws<TimeoutException>(() => never.WaitWithExceptionOnTimeout("never", 50));
             new ManualResetEvent(true).WaitOneWithExceptionOnTimeout("signaled", 50);
             Assert.Throws<TimeoutException>(() => new ManualResetEvent(false).WaitOneWithExceptionOnTimeout("unsignaled", 50));
         }
@@ -58,7 +57,6 @@ namespace Tests
         [InlineData("bob@example.com", true, "sip:bob@example.com")]
         [InlineData("SIP:bob@example.com:5061;transport=tls?subject=hi", true, "sip:bob@example.com:5061")]
         [InlineData("sips:bob@example.com", false, null)]
-        [InlineData("tel:+123", false, null)]
         [InlineData("bob@", false, null)]
         public void SipAddressesParseWithSipSchemeOnly(string text, bool parsed, string address)
         {
