@@ -1,5 +1,6 @@
 // Stand-in for Microsoft's UCMA 4.0 SDK (see README.md): audio calls, their media flows and
-// keypad tones. No sound is carried: a tone travels as a message through the server stand-in.
+// keypad tones. No sound is carried: a tone travels as a message through the server stand-in,
+// and so does a far end's request to transfer a call (a TRANSFER line naming the target).
 using System;
 using System.Collections.Generic;
 
@@ -80,6 +81,8 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
             remove { }
         }
 
+        public event EventHandler<AudioVideoCallTransferReceivedEventArgs> TransferReceived;
+
         internal AudioVideoFlow Flow { get; private set; }
 
         /// <summary>
@@ -107,6 +110,14 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         internal void ReceiveTone(int tone)
         {
             Flow?.ReceiveTone(tone);
+        }
+
+        /// <summary>
+        /// The far end asks for this call to be transferred to the target.
+        /// </summary>
+        internal void ReceiveTransfer(string transferTarget)
+        {
+            TransferReceived?.Invoke(this, new AudioVideoCallTransferReceivedEventArgs(Conversation, transferTarget));
         }
     }
 

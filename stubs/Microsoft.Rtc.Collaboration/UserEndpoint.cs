@@ -227,6 +227,9 @@ namespace Microsoft.Rtc.Collaboration
                 case "TONE":
                     (call as AudioVideo.AudioVideoCall)?.ReceiveTone(int.Parse(argument));
                     break;
+                case "TRANSFER":
+                    (call as AudioVideo.AudioVideoCall)?.ReceiveTransfer(argument);
+                    break;
                 case "ACCEPT":
                     call?.Connect(CallStateTransitionReason.Remote);
                     Answer(id, kind);
