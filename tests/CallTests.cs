@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.AudioVideo;
@@ -32,6 +34,31 @@ namespace Tests
             Assert.IsType<InstantMessagingCallWrapper>(call);
             Assert.IsType<InstantMessagingCallWrapper>(await Waits.Within(callee.Received.Task));
             Assert.Equal(CallState.Established, call.WrappedObject.State);
+        }
+
+        [Fact]
+        public async Task TransferAskedByTheFarEndIsAcceptedAndDialsItsTarget()
+        {
+            var first = await RecordingService<AudioVideoCall>.SignInAsync();
+            var target = await RecordingService<AudioVideoCall>.SignInAsync();
+            first.Listen();
+            target.Listen();
+            string farEnd = "sip:" + Guid.NewGuid().ToString("N") + "@localhost";
+
+            // The far end is a Lync client outside the project, speaking the server stand-in's lines.
+            using (var client = new TcpClient("localhost", LyncServer.LyncServer.Port))
+            {
+                var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+                var reader = new StreamReader(client.GetStream());
+                writer.WriteLine("REGISTER {0} {0} register", farEnd);
+                Assert.StartsWith("OK", await reader.ReadLineAsync());
+                writer.WriteLine("INVITE {0} {1} call AudioVideoCall", first.Uri, farEnd);
+                Assert.StartsWith("ACCEPT", await reader.ReadLineAsync());
+                writer.WriteLine("TRANSFER {0} {1} call {2}", first.Uri, farEnd, target.Uri);
+
+                await Waits.Within(target.Received.Task);
+            }
+            Assert.Equal(first.Uri, target.CallReceived.MessageData.FromHeader.Uri);
         }
 
         [Fact]

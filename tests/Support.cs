@@ -40,6 +40,7 @@ namespace Tests
         public readonly TaskCompletionSource<CallWrapper> Received = new TaskCompletionSource<CallWrapper>();
         public readonly TaskCompletionSource<CallStateChangedEventArgs> ReceivedEstablished = new TaskCompletionSource<CallStateChangedEventArgs>();
         public CallMessageData CallMade;
+        public CallMessageData CallReceived;
         public Exception Failure;
         public bool Succeeded;
         public bool ThrowOnReceive;
@@ -109,6 +110,7 @@ namespace Tests
 
         protected override void ReceiveCall(CallWrapper call, CallMessageData callInfo)
         {
+            CallReceived = callInfo;
             Received.TrySetResult(call);
             if (ThrowOnReceive)
             {

@@ -222,6 +222,9 @@ namespace UcmaClient {
 				callWrapper = eventArgs.Call is AudioVideoCall
 					? new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger)
 					: (CallWrapper)new InstantMessagingCallWrapper(eventArgs.Call, Logger);
+				if (eventArgs.Call is AudioVideoCall) {
+					(eventArgs.Call as AudioVideoCall).TransferReceived += OnTransferReceived;
+				}
 
 				BeforeCallAccept(callWrapper);
 
