@@ -219,11 +219,11 @@ namespace UcmaClient {
 				Logger.Debug("Processing received call ...");
 
 				// An instant messaging call gets its own wrapper.
-				callWrapper = eventArgs.Call is AudioVideoCall
-					? new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger)
-					: (CallWrapper)new InstantMessagingCallWrapper(eventArgs.Call, Logger);
 				if (eventArgs.Call is AudioVideoCall) {
+					callWrapper = new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger);
 					(eventArgs.Call as AudioVideoCall).TransferReceived += OnTransferReceived;
+				} else {
+					callWrapper = new InstantMessagingCallWrapper(eventArgs.Call, Logger);
 				}
 
 				BeforeCallAccept(callWrapper);
