@@ -1,6 +1,7 @@
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Castle.Windsor;
 using CallAudioTest;
@@ -31,6 +32,25 @@ namespace Tests
             // silence.wma plays for three seconds.
             Assert.InRange(watch.ElapsedMilliseconds, 2500, 6000);
             await container.Resolve<LyncClientService<AudioVideoCall>>().ShutdownAsync();
+            await caller.ShutdownAsync();
+        }
+
+        [Fact]
+        public async Task AFinishedPlaybackEndsNoEarlierCall()
+        {
+            Server.Ensure();
+            var logger = new CapturingLogger();
+            var service = new CallAudioTestLyncClientService(CallAudioTestConfig.Get().Audio, logger);
+            await new CallAudioTest.CallAudioTest(CallAudioTestConfig.Get().Login, service).ListenAsync();
+            var caller = await RecordingService<AudioVideoCall>.SignInAsync();
+            SipAddressWrapper program;
+            SipAddressWrapper.TryParse(CallAudioTestConfig.Get().Login.UserUri, out program);
+
+            await Waits.TerminatedAsync(await caller.CallAsync(program));
+            await Waits.TerminatedAsync(await caller.CallAsync(program));
+
+            Assert.Equal(2, Regex.Matches(logger.Output, "Terminating call").Count);
+            await service.ShutdownAsync();
             await caller.ShutdownAsync();
         }
 

@@ -46,7 +46,7 @@ namespace CallAudioTest
 
         /// <summary>
         /// This is async void, so an exception from preparing the source is not seen by the caller.
-        /// Each call adds one more StateChanged handler to the shared player.
+        /// Each call adds a StateChanged handler to the shared player until its playback completes.
         /// </summary>
         protected async override void ReceiveCall(CallWrapper call, CallMessageData callInfo)
         {
@@ -58,8 +58,18 @@ namespace CallAudioTest
             _player.SetMode(PlayerMode.Automatic);
             _player.SetSource(audioSource.WrappedObject);
             // The lambda captures this call, so the matching handler is the one that ends it when
-            // playback completes.
-            _player.StateChanged += (sender, eventArgs) => OnPlayerStateChanged(call, eventArgs.TransitionReason);
+            // playback completes; it then removes itself and closes this call's source.
+            EventHandler<PlayerStateChangedEventArgs> onStateChanged = null;
+            onStateChanged = (sender, eventArgs) =>
+            {
+                if (eventArgs.TransitionReason == PlayerStateTransitionReason.PlayCompleted)
+                {
+                    _player.StateChanged -= onStateChanged;
+                    audioSource.WrappedObject.Close();
+                }
+                OnPlayerStateChanged(call, eventArgs.TransitionReason);
+            };
+            _player.StateChanged += onStateChanged;
             _player.Start();
 
             Logger.Debug("Player started.");

@@ -59,6 +59,15 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         }
 
         /// <summary>
+        /// The file is read and closed while preparing, so closing drops what was read: the source
+        /// must be prepared again before it plays.
+        /// </summary>
+        public void Close()
+        {
+            Duration = null;
+        }
+
+        /// <summary>
         /// Reads the play duration, less the preroll, from the file properties object of the ASF
         /// header.
         /// </summary>
