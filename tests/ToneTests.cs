@@ -59,6 +59,7 @@ namespace Tests
             Assert.Equal(312, await Received(ToneId.Tone3, ToneId.Star, ToneId.Tone1, ToneId.Tone2, ToneId.Pound).GetNumAndClearAsync("unsorted", 0));
             Assert.Equal(123, await Received(ToneId.Tone3, ToneId.Tone1, ToneId.Tone2, ToneId.Pound).GetNumAndClearAsync("sorted", 0, true));
             await Received(ToneId.Tone2, ToneId.Tone1, ToneId.Pound).WaitForNumAndClearAsync(12, "expected", 0);
+            await Received(ToneId.Tone1, ToneId.Tone0, ToneId.Pound).WaitForNumAndClearAsync(10, "with a zero", 0);
         }
 
         [Fact]

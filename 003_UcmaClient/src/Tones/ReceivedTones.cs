@@ -101,9 +101,10 @@ namespace UcmaClient.Tones {
 
         public async Task WaitForNumAndClearAsync(int num, string description, int timeoutInMilliseconds) {
             _logger.DebugFormat("Receiving tone signal for '{0}' ...", description);
-            // Sorted, so the press order does not matter: 3,1,2 becomes "123" and matches 123.
+            // Sorted, so the press order does not matter: 3,1,2 becomes "123" and matches 123. The
+            // expected number's digits are sorted the same way, so 1,0 matches 10.
             int input = await GetNumAndClearAsync(description, timeoutInMilliseconds, true);
-            if (input != num) {
+            if (input != int.Parse(string.Concat(num.ToString().OrderBy(digit => digit)))) {
                 throw new Exception($"Incorrect tone signal for '{description}'.");
             }
             _logger.DebugFormat("Tone signal for '{0}' received.", description);
