@@ -44,8 +44,9 @@ namespace UcmaClient
         private static string GetScheme(string addressString)
         {
             int schemeDelimiterIndex = addressString.IndexOf(":");
-            // A colon at position 0 counts as no scheme; a null input throws from IndexOf.
-            if ((schemeDelimiterIndex == -1) || (schemeDelimiterIndex == 0))
+            // A colon at position 0, or one after the user part (before a port), counts as no
+            // scheme; a null input throws from IndexOf.
+            if ((schemeDelimiterIndex == -1) || (schemeDelimiterIndex == 0) || (addressString.LastIndexOf("@", schemeDelimiterIndex) != -1))
                 return null;
             return addressString.Substring(0, schemeDelimiterIndex).ToLower();
         }
