@@ -152,9 +152,15 @@ namespace UcmaClient {
 			ConversationWrapper conversation = UserEndpoint.CreateConversation(callMessage, "Normal");
 			CallWrapper callWrapper = _callWrapperFactory.Create(conversation);
 
-			CallMessageData callInfo = await callWrapper.EstablishAsync(destinationSipAddress);
+			CallMessageData callInfo;
+			try {
+				callInfo = await callWrapper.EstablishAsync(destinationSipAddress);
+			} catch (Exception) {
+				await CleanupFromExceptionAsync(callWrapper);
+				throw;
+			}
 			// OnCallMade runs only after the remote party has accepted; if establishing fails the
-			// exception reaches the caller and no cleanup is done here.
+			// call and its conversation are ended and the exception reaches the caller.
 			OnCallMade(callInfo);
 			Logger.Debug("Call made.");
 
@@ -193,15 +199,17 @@ namespace UcmaClient {
 
 		private void EstablishTransferCall(Call call, AudioVideoCall transferCall) {
 			Logger.Debug("Establishing transfer call ...");
-			// The callback runs on a UCMA worker thread, and errors from EndEstablish are
-			// swallowed, so a failed transfer leaves nothing in the log.
+			// The callback runs on a UCMA worker thread, so errors from EndEstablish are logged
+			// there and the failed transfer call is ended.
 			transferCall.BeginEstablish((IAsyncResult asyncResult) => {
 				try {
 					CallMessageData transferCallMessage = transferCall.EndEstablish(asyncResult);
 					Logger.Debug("Transfer call established.");
 					AudioVideoCallWrapper wrapper = new AudioVideoCallWrapper(transferCall, Logger);
 					wrapper.LogCallSenderAndReceiver(transferCallMessage);
-				} catch (Exception) {
+				} catch (Exception exception) {
+					exception.LogAggregated(Logger);
+					transferCall.BeginTerminate(transferCall.EndTerminate, null);
 				}
 			}, null);
 		}
@@ -238,10 +246,11 @@ namespace UcmaClient {
 				}
 
 				Logger.Debug("Received call processed.");
-			} catch (Exception) {
+			} catch (Exception exception) {
 				// Any failure, including one thrown by the BeforeCallAccept or ReceiveCall
-				// overrides, is treated as expected and leads to terminating the call and its
-				// conversation.
+				// overrides, is logged and treated as expected and leads to terminating the call
+				// and its conversation.
+				exception.LogAggregated(Logger);
 				expectedException = true;
 			}
 
