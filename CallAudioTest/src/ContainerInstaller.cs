@@ -20,8 +20,7 @@ namespace CallAudioTest
                 {
                     // The singleton lifestyle means the section is read once and shared by
                     // LoginSettings and AudioSettings.
-                    CallAudioTestConfig config = CallAudioTestConfig.Get();
-                    return config;
+                    return CallAudioTestConfig.Get();
                 }).LifestyleSingleton(),
                 Component.For<LoginSettings>().UsingFactoryMethod(() => container.Resolve<CallAudioTestConfig>().Login),
                 Component.For<AudioSettings>().UsingFactoryMethod(() => container.Resolve<CallAudioTestConfig>().Audio)
