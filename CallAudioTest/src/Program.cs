@@ -11,9 +11,9 @@ namespace CallAudioTest
             var container = new WindsorContainer();
             container.Install(new ContainerInstaller());
 
-            var callMakerDemo = container.Resolve<CallAudioTest>();
+            var callAudioTest = container.Resolve<CallAudioTest>();
             // Wait blocks only until listening starts. Calls are then handled on other threads.
-            callMakerDemo.ListenAsync().Wait();
+            callAudioTest.ListenAsync().Wait();
 
             Console.WriteLine("Press any key to exit ...");
             // The read keeps the process, and with it the endpoint, alive until a key is pressed.
