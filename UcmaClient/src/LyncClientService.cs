@@ -332,8 +332,8 @@ namespace UcmaClient {
 			try {
 				await ShutdownAsync();
 				Logger.Debug("Message processing finalized.");
-			} catch (Exception exception2) {
-				exception2.LogAggregated(Logger);
+			} catch (Exception shutdownException) {
+				shutdownException.LogAggregated(Logger);
 			}
 		}
 		#endregion
