@@ -21,18 +21,18 @@ namespace CallAudioTest.Config
         /// There is no IsRequired here, so a missing element yields an element with default values,
         /// not an error.
         /// </summary>
-        [ConfigurationProperty("login")]
+        [ConfigurationProperty(LoginSettings.SETTINGS_NAME)]
         public LoginSettings Login
         {
-            get { return (LoginSettings)this["login"]; }
-            set { this["login"] = value; }
+            get { return (LoginSettings)this[LoginSettings.SETTINGS_NAME]; }
+            set { this[LoginSettings.SETTINGS_NAME] = value; }
         }
 
-        [ConfigurationProperty("audio")]
+        [ConfigurationProperty(AudioSettings.SETTINGS_NAME)]
         public AudioSettings Audio
         {
-            get { return (AudioSettings)this["audio"]; }
-            set { this["audio"] = value; }
+            get { return (AudioSettings)this[AudioSettings.SETTINGS_NAME]; }
+            set { this[AudioSettings.SETTINGS_NAME] = value; }
         }
     }
 }
