@@ -227,9 +227,9 @@ namespace UcmaClient {
 				Logger.Debug("Processing received call ...");
 
 				// An instant messaging call gets its own wrapper.
-				if (eventArgs.Call is AudioVideoCall) {
-					callWrapper = new AudioVideoCallWrapper(eventArgs.Call as AudioVideoCall, Logger);
-					(eventArgs.Call as AudioVideoCall).TransferReceived += OnTransferReceived;
+				if (eventArgs.Call is AudioVideoCall audioVideoCall) {
+					callWrapper = new AudioVideoCallWrapper(audioVideoCall, Logger);
+					audioVideoCall.TransferReceived += OnTransferReceived;
 				} else {
 					callWrapper = new InstantMessagingCallWrapper(eventArgs.Call, Logger);
 				}
